@@ -65,7 +65,7 @@ namespace LanteRel
                     true);
 
             //Patch all the things!
-            Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly());
+            new Harmony(PluginInfo.PLUGIN_GUID).PatchAll(Assembly.GetExecutingAssembly());
         }
 
         /// <summary>
