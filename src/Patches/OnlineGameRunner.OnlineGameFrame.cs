@@ -37,6 +37,7 @@ namespace LanteRel.Patches
                 trackedDelayFX = new List<FXHandler.DelayFX>();
                 frameWatcher.reset();
                 bufferDecider.reset();
+                frameDelayDecider.reset();
                 delayFrames = 0;
                 lastSeenSpawnedGameFrame = 0;
 
