@@ -36,6 +36,7 @@ namespace LanteRel
             Instance = this;
 
             var configFile = this.Config;
+            configFile.SettingChanged += OnConfigSettingChanged;
 
             //Config option/entry creation
             this.LogDuringClockSyncFrames = this.Config.Bind(
