@@ -79,10 +79,8 @@ namespace LanteRel {
         }
 
         public void debugLogOutput() {
-            if (Plugin.Instance.LogGameLoopTimer.Value) {
+            if (Plugin.Instance.LogGameLoopTimer.Value && this.frames > START_FRAME) {
                 var framesPassed = this.frames - START_FRAME;
-                // Before frame 301 framesPassed is zero or negative, so the average and the
-                // min/max sentinels give meaningless numbers.
                 var averageTimePerFrame = timeElapsedSeconds / framesPassed;
                 Plugin.LogInfo($"Average frame time: {timeElapsedSeconds / framesPassed * 1000}ms, max: {this.max * 1000}ms, min: {this.min * 1000}ms");
 
