@@ -13,7 +13,6 @@ namespace Nick
         {
             internal readonly Dictionary<int, GameInputState.StateP2P> valid = new Dictionary<int, GameInputState.StateP2P>();
             internal readonly Dictionary<int, GameInputState.StateP2P> predicted = new Dictionary<int, GameInputState.StateP2P>();
-            internal int lastValid = -1;
 
             public bool HasValidFrame(int frame) => valid.ContainsKey(frame);
         }
@@ -34,9 +33,7 @@ namespace Nick
 
         public void ValidInputFrame(int player, int frame, GameInputState.StateP2P state)
         {
-            var buffer = players[player];
-            buffer.valid[frame] = state;
-            while (buffer.valid.ContainsKey(buffer.lastValid + 1)) buffer.lastValid++;
+            players[player].valid[frame] = state;
         }
 
         /// <summary>Stores a prediction where no valid input is.</summary>
@@ -46,7 +43,12 @@ namespace Nick
         }
 
         /// <summary>The frame up to which all of the player's inputs are valid, -1 for none.</summary>
-        public int LastValidFrame(int player) => players[player].lastValid;
+        public int LastValidFrame(int player)
+        {
+            int frame = -1;
+            while (players[player].HasValidFrame(frame + 1)) frame++;
+            return frame;
+        }
 
         public bool AllValid(int frame) => players.All(p => p.HasValidFrame(frame));
 
