@@ -682,20 +682,19 @@ namespace LanteRel.Patches
         {
             // Range covers every frame from fromFrame to the highest valid one, but never less
             // than minRange.
-            int num = __instance.HighestValidFrame() - fromFrame + 1;
-            if (num < minRange)
+            int range = __instance.HighestValidFrame() - fromFrame + 1;
+            if (range < minRange)
             {
-                num = minRange;
+                range = minRange;
             }
-            uint[] array = new uint[4];
-            OnlineInputBuffer.PlayerBuffer playerBuffer = default(OnlineInputBuffer.PlayerBuffer);
+            uint[] playerHasFrames = new uint[4];
 
             for (int i = 0; i < 4; i++)
             {
-                if (__instance.TryGetBuffer(i, out playerBuffer))
+                if (__instance.TryGetBuffer(i, out OnlineInputBuffer.PlayerBuffer playerBuffer))
                 {
-                    uint num4 = 0U;
-                    for (int k = 0; k < num; k++)
+                    uint hasFramesMask = 0U;
+                    for (int k = 0; k < range; k++)
                     {
                         var delayedFrames = frameDelayDecider.getSuggestedBuffer();
                         // Each bit reports the frame shifted back by the suggested input delay,
@@ -705,19 +704,19 @@ namespace LanteRel.Patches
                         {
                             // Bit k of the per-player mask marks frame fromFrame + k; the shift is
                             // on a 32-bit int, so only ranges up to 32 frames map uniquely.
-                            num4 |= (uint)(1 << k);
+                            hasFramesMask |= (uint)(1 << k);
                         }
                     }
-                    array[i] = num4;
+                    playerHasFrames[i] = hasFramesMask;
                 }
             }
             __result = new OnlineInputBuffer.BufferStatus
             {
-                range = num,
-                playerHasFrames0 = array[0],
-                playerHasFrames1 = array[1],
-                playerHasFrames2 = array[2],
-                playerHasFrames3 = array[3]
+                range = range,
+                playerHasFrames0 = playerHasFrames[0],
+                playerHasFrames1 = playerHasFrames[1],
+                playerHasFrames2 = playerHasFrames[2],
+                playerHasFrames3 = playerHasFrames[3]
             };
             // Returning false skips the game's own GetBufferStatus so only this result is used.
             return false;
