@@ -100,7 +100,7 @@ namespace LanteRel.Patches
             int currentHighestIncomingPing = __instance.remote.GetHighestPingMS();
 
             // Slowly drift down the high-water mark
-            __instance.reduceBigPingInterval = __instance.reduceBigPingInterval + 1;
+            __instance.reduceBigPingInterval++;
             // Every third call the high-water mark drops by a step that grows with its size and is
             // capped at 450 first, e.g. 450 drops 5+4+3+2+1 = 15 to 435, and 150 drops 2+1 = 3.
             if (__instance.reduceBigPingInterval >= 3)
@@ -111,21 +111,21 @@ namespace LanteRel.Patches
                 }
                 if (__instance.bigPing > 400)
                 {
-                    __instance.bigPing = (__instance.bigPing - 5);
+                    __instance.bigPing -= 5;
                 }
                 if (__instance.bigPing > 300)
                 {
-                    __instance.bigPing = (__instance.bigPing - 4);
+                    __instance.bigPing -= 4;
                 }
                 if (__instance.bigPing > 200)
                 {
-                    __instance.bigPing = (__instance.bigPing - 3);
+                    __instance.bigPing -= 3;
                 }
                 if (__instance.bigPing > 100)
                 {
-                    __instance.bigPing = (__instance.bigPing - 2);
+                    __instance.bigPing -= 2;
                 }
-                __instance.bigPing = __instance.bigPing - 1;
+                __instance.bigPing--;
                 __instance.reduceBigPingInterval = 0;
             }
             // A new higher ping raises the mark at once; only the decay is slow.
@@ -577,7 +577,7 @@ namespace LanteRel.Patches
                 }
             }
 
-            __instance.internal_frames = (uint)(__instance.internal_frames + 1L);
+            __instance.internal_frames++;
             return false;
         }
 
@@ -693,7 +693,7 @@ namespace LanteRel.Patches
             {
                 if (__instance.TryGetBuffer(i, out OnlineInputBuffer.PlayerBuffer playerBuffer))
                 {
-                    uint hasFramesMask = 0U;
+                    uint hasFramesMask = 0;
                     for (int k = 0; k < range; k++)
                     {
                         var delayedFrames = frameDelayDecider.getSuggestedBuffer();
