@@ -49,15 +49,15 @@ namespace LanteRel {
             }
 
             this.frameTimer.Stop();
-            double framTimeSeconds = this.frameTimer.Elapsed.TotalSeconds;
-            this.timeElapsedSeconds += framTimeSeconds;
+            double frameTimeSeconds = this.frameTimer.Elapsed.TotalSeconds;
+            this.timeElapsedSeconds += frameTimeSeconds;
 
-            if (this.min > framTimeSeconds) {
-                this.min = framTimeSeconds;
+            if (this.min > frameTimeSeconds) {
+                this.min = frameTimeSeconds;
             }
             
-            if (this.max < framTimeSeconds) {
-                this.max = framTimeSeconds;
+            if (this.max < frameTimeSeconds) {
+                this.max = frameTimeSeconds;
             }
                 
             // Restarting after each frame makes each sample the time between consecutive logFrame
