@@ -35,8 +35,7 @@ namespace LanteRel
             if (Instance) { DestroyImmediate(this); return; }
             Instance = this;
 
-            var configFile = this.Config;
-            configFile.SettingChanged += OnConfigSettingChanged;
+            this.Config.SettingChanged += OnConfigSettingChanged;
 
             //Config option/entry creation
             this.LogDuringClockSyncFrames = this.Config.Bind(
